@@ -96,7 +96,7 @@ internal static class VehicleAssignerScrollPatch
         scroller.Add(assigner);
         parent.InsertAt(index, scroller, false);
 
-        PanelWithHeader panel = FindAncestorPanel(parent);
+        PanelWithHeader panel = FindAncestor<PanelWithHeader>(parent);
         if (panel != null)
         {
             PanelCollapseCompatibility.EnsureNativeCollapse(panel);
@@ -206,6 +206,13 @@ internal static class VehicleAssignerScrollPatch
         controls.Add(rowDisplay);
         controls.Add(moreButton);
         controls.Add(maximumButton);
+        // The inspector that holds the panel is the window above it.
+        controls.Add(new ButtonText(
+                Button.General,
+                "Filter".AsLoc(),
+                () => VehicleVisibilityWindow.OpenForInspector(FindAncestor<Window>(panel)))
+            .Compact()
+            .Tooltip("Choose which vehicle variants are shown.".AsLoc()));
 
         // The header row also takes pointer and click events, so these stop them bubbling up from
         // the controls to the panel header.
@@ -309,17 +316,17 @@ internal static class VehicleAssignerScrollPatch
         scroller.RootElement.style.maxHeight = scrollerHeight;
     }
 
-    private static PanelWithHeader FindAncestorPanel(UiComponent component)
+    private static T FindAncestor<T>(UiComponent component) where T : UiComponent
     {
         UiComponent current = component;
-        // The search starts at the component's parent and only returns a PanelWithHeader ancestor,
+        // The search starts at the component's parent and only returns an ancestor of type T,
         // or null when the root is reached.
         while (current != null && current.HasParent)
         {
             current = current.Parent.Value;
-            if (current is PanelWithHeader panel)
+            if (current is T ancestor)
             {
-                return panel;
+                return ancestor;
             }
         }
 

@@ -62,6 +62,19 @@ namespace AdaptiveMiningTowerUi {
             return s_escapeHandledFrame == frame;
         }
 
+        /// <summary>
+        /// Opens the inspector's filter window, created on first use, with its content rebuilt.
+        /// </summary>
+        internal static void OpenForInspector(UiComponent inspector) {
+            VehicleVisibilityWindow window;
+            if (!s_windowsByInspector.TryGetValue(inspector, out window)) {
+                window = new VehicleVisibilityWindow(inspector);
+            }
+
+            window.RefreshContent();
+            window.Open();
+        }
+
         internal static void CloseForInspector(UiComponent inspector) {
             VehicleVisibilityWindow window;
             if (s_windowsByInspector.TryGetValue(inspector, out window) && window.IsOpen) {
@@ -86,6 +99,16 @@ namespace AdaptiveMiningTowerUi {
 
             __result = true;
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Closes an inspector's filter window when the inspector closes.
+    /// </summary>
+    [HarmonyPatch(typeof(Window), nameof(Window.Close))]
+    internal static class VehicleVisibilityWindowClosePatch {
+        private static void Postfix(Window __instance) {
+            VehicleVisibilityWindow.CloseForInspector(__instance);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace AdaptiveMiningTowerUi.Tests {
             TowerInspector inspector = Host.OpenInspector(Host.NewContext(), typeof(ExcavatorProto));
 
             MethodBase[] patched = Harmony.GetAllPatchedMethods().ToArray();
-            Assert.Equal(3, patched.Length);
+            Assert.Equal(4, patched.Length);
             Assert.All(patched, method => Assert.Single(Harmony.GetPatchInfo(method).Prefixes.Concat(Harmony.GetPatchInfo(method).Postfixes)));
             Engine.RunFrame();
             VehicleAssignerUi assigner = Host.Find<VehicleAssignerUi>(inspector);
@@ -126,11 +126,11 @@ namespace AdaptiveMiningTowerUi.Tests {
             PanelCollapseCompatibility.EnsureNativeCollapse(panel);
 
             Host.Click(Host.Find<ButtonIcon>(panel, "Plus128"));
-            Host.Click(Host.Find<Label>(panel, "Rows"));
             Assert.False(panel.IsCollapsed);
             Host.Click(panel.Header);
             Assert.True(panel.IsCollapsed);
             Assert.Equal(DisplayStyle.None, panel.Body.RootElement.resolvedStyle.display);
+            Host.Click(Host.Find<Label>(panel, "Rows"));
             Host.Click(panel.Header);
             Assert.False(panel.IsCollapsed);
         }
