@@ -312,8 +312,7 @@ internal static class VehicleAssignerScrollPatch
             return;
         }
 
-        float scrollerHeight = (rowHeight + RowSpacing) * visibleRows;
-        scroller.RootElement.style.maxHeight = scrollerHeight;
+        scroller.RootElement.style.maxHeight = (rowHeight + RowSpacing) * visibleRows;
     }
 
     private static T FindAncestor<T>(UiComponent component) where T : UiComponent

@@ -160,7 +160,7 @@ namespace AdaptiveMiningTowerUi {
                         variantToggles.Add(vehicleToggle);
                         row.Add(vehicleToggle);
 
-                        Label vehicleNameLabel = new Label(((Proto)entry.Proto).Strings.Name).Color(s_vehicleNameColor).FlexGrow(1f);
+                        Label vehicleNameLabel = new Label(entry.Proto.Strings.Name).Color(s_vehicleNameColor).FlexGrow(1f);
                         // Clicking the name flips the toggle, which then runs the toggle's handler
                         // and updates the hidden set.
                         vehicleNameLabel.OnClick(() => vehicleToggle.Value(!vehicleToggle.GetValue()));
