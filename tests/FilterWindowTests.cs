@@ -10,7 +10,7 @@ using UnityEngine.UIElements;
 using Xunit;
 
 namespace AdaptiveMiningTowerUi.Tests {
-    /// <summary>Jobs 5 to 9: the filter window, hiding variants, the SetVisible guard, Escape and closing.</summary>
+    /// <summary>The filter window, hiding variants, the SetVisible guard, Escape and closing.</summary>
     public class FilterWindowTests {
         private static Window OpenFilter(TowerInspector inspector) {
             Engine.RunFrame();

@@ -14,7 +14,7 @@ using UnityEngine.UIElements;
 using Xunit;
 
 namespace AdaptiveMiningTowerUi.Tests {
-    /// <summary>Jobs 1 to 4: the mod's load, the scroller, the Rows controls and the panel's collapse.</summary>
+    /// <summary>The mod's load, the scroller, the Rows controls and the panel's collapse.</summary>
     public class TowerPanelTests {
         [Fact]
         public void Load_AppliesEveryPatchOnce_ThenWrapsAndRegistersTheInspectorsAssigner() {
